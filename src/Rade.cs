@@ -9,10 +9,8 @@ using Lanrora;
 using Lanrora.Install.Env;
 using Lanrora.Logger;
 using Lanrora.Model;
-using Lanrora.Model.Utl;
 using Lanrora.Streaming;
 using Microsoft.Win32;
-using RadePnaCs;
 
 namespace Lanrora.Streaming
 {

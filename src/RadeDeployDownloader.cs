@@ -415,8 +415,11 @@ namespace Lanrora.Streaming
                     if (job.ErrorType != ProgressErrorType.None)
                     {
                         // An app found in error gets an Initial type, so a later RetryJob
-                        // redeploys it from scratch.
+                        // redeploys it from scratch. The new type clears the error, so it is set
+                        // back.
+                        var error = job.ErrorType;
                         job.Job = JobType.Initial;
+                        job.ErrorType = error;
                     }
 
                     _hasWork = true;

@@ -2,6 +2,7 @@ namespace Lanrora.Streaming
 {
     using System;
     using System.ComponentModel;
+    using System.Diagnostics;
     using System.Xml;
     using Lanrora.Install;
     using Lanrora.Install.Env;

@@ -1,0 +1,119 @@
+namespace Lanrora.Install.Env
+{
+    using System;
+    using Microsoft.Win32;
+
+    /// <summary>
+    /// Each app's install values, kept in HKEY_CURRENT_USER under a key named by the app's
+    /// LocalRegistryKey.
+    /// </summary>
+    public static class Installer
+    {
+        public const string AppsKey = @"Software\Lanrora\Apps";
+
+        /// <summary>
+        /// Marks the app as deployed for offline use and records its RID, so that the package
+        /// written for the app by key can be found again by RID.
+        /// </summary>
+        public static void SetRadeDeployApp_ByReg(string reg, string rid)
+        {
+            SetValue(reg, "RadeDeployApp", 1);
+            SetValue(reg, "RID", rid);
+        }
+
+        public static bool GetRadeDeployApp_ByReg(string reg)
+        {
+            return GetFlag(reg, "RadeDeployApp");
+        }
+
+        public static void ClearRadeDeployAppFlag_ByReg(string reg)
+        {
+            SetValue(reg, "RadeDeployApp", null);
+        }
+
+        public static bool GetRadeDeployComplete_ByReg(string reg)
+        {
+            return GetFlag(reg, "RadeDeployComplete");
+        }
+
+        public static void SetRadeDeployComplete_ByReg(string reg, bool complete)
+        {
+            SetValue(reg, "RadeDeployComplete", complete ? 1 : 0);
+        }
+
+        public static void SetUpdatePackage_ByReg(string reg, bool update)
+        {
+            SetValue(reg, "UpdatePackage", update ? 1 : 0);
+        }
+
+        public static string GetDownloadError_ByReg(string reg)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+            {
+                return key?.GetValue("DownloadError") as string;
+            }
+        }
+
+        public static void SetDownloadError_ByReg(string reg, string error)
+        {
+            SetValue(reg, "DownloadError", error);
+        }
+
+        public static void SetRadePackage_ByReg(string reg, string packageLocation)
+        {
+            SetValue(reg, "RadePackage", packageLocation);
+        }
+
+        /// <summary>
+        /// The package location last written for the app whose recorded RID is this one, ignoring
+        /// case; null when there is none.
+        /// </summary>
+        public static string GetRadePackage(string rid)
+        {
+            using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey))
+            {
+                if (apps == null)
+                {
+                    return null;
+                }
+                foreach (string name in apps.GetSubKeyNames())
+                {
+                    using (RegistryKey key = apps.OpenSubKey(name))
+                    {
+                        if (String.Equals(key?.GetValue("RID") as string, rid, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return key.GetValue("RadePackage") as string;
+                        }
+                    }
+                }
+                return null;
+            }
+        }
+
+        private static bool GetFlag(string reg, string name)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+            {
+                return key?.GetValue(name) is int value && value != 0;
+            }
+        }
+
+        /// <summary>
+        /// A null value removes it.
+        /// </summary>
+        private static void SetValue(string reg, string name, object value)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppsKey + "\\" + reg))
+            {
+                if (value == null)
+                {
+                    key.DeleteValue(name, false);
+                }
+                else
+                {
+                    key.SetValue(name, value);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,91 @@
+namespace Lanrora.Streaming.Tests
+{
+    using System;
+    using System.Threading;
+    using Lanrora.Install.Env;
+    using Lanrora.Model;
+    using Lanrora.Streaming.Example;
+    using Xunit;
+    using static StreamingFixture;
+
+    [Collection("Streaming")]
+    public class RadeProgressTests
+    {
+        private static RadeProgress NewJob(HostResource app, JobType type)
+        {
+            return new RadeProgress(app, RadeDeployDownloader.Instance) { Job = type };
+        }
+
+        [Fact]
+        public void HundredPercentCompletesTheJobAndClearsTheChange()
+        {
+            HostResource app = NewApp();
+            app.SetFlag(SubscriptionState.SS_SUBSCRIBING | SubscriptionState.SS_UPDATE_AVAILABLE);
+            RadeProgress job = NewJob(app, JobType.Download);
+            job.Percentage = 50;
+            Assert.True(job.InProgress);
+            Assert.Equal(50, job.SoFar);
+
+            job.Percentage = 100;
+            Assert.True(job.Complete);
+            Assert.False(job.InProgress);
+            Assert.Equal(JobType.None, job.Job);
+            Assert.True(Installer.GetRadeDeployComplete_ByReg(app.LocalRegistryKey));
+            Assert.Equal(SubscriptionState.SS_SUBSCRIBED | SubscriptionState.SS_INSTALLED | SubscriptionState.SS_ENABLED, app.State);
+        }
+
+        [Fact]
+        public void UnchangedPercentagePastTheStaleDelayIsAnInternalErrorUntilProgressResumes()
+        {
+            HostResource app = NewApp();
+            RadeProgress job = NewJob(app, JobType.Download);
+            TimeSpan delay = Config.RadeStaleDelayBeforeError;
+            try
+            {
+                Config.RadeStaleDelayBeforeError = TimeSpan.FromSeconds(1);
+                job.Percentage = 10;
+                job.Percentage = 10;
+                Assert.False(job.HasError);
+                Thread.Sleep(1200);
+                job.Percentage = 10;
+            }
+            finally
+            {
+                Config.RadeStaleDelayBeforeError = delay;
+            }
+            Assert.Equal(ProgressErrorType.RadeInternal, job.ErrorType);
+            Assert.False(job.InProgress);
+            Assert.Equal("RadeInternal", Installer.GetDownloadError_ByReg(app.LocalRegistryKey));
+            Assert.True(Logged(string.Format(CommonResource.LogMsgRadeStale, app.FriendlyName, app.RID)));
+
+            job.Percentage = 20;
+            Assert.Equal(ProgressErrorType.None, job.ErrorType);
+            Assert.Null(Installer.GetDownloadError_ByReg(app.LocalRegistryKey));
+        }
+
+        [Fact]
+        public void DeployThatTheClientLostCountsAsDoneOnlyWhenThePackageIsThere()
+        {
+            HostResource absent = NewApp();
+            HostResource present = NewApp();
+            DownloaderTests.Deploy(present);
+            RadeProgress lost = NewJob(absent, JobType.Download);
+            lost.Handle = (IntPtr)1;
+            lost.Refresh();
+            Assert.Equal(ProgressErrorType.RadeInternal, lost.ErrorType);
+            Assert.True(Logged(string.Format(CommonResource.LogMsgRadeVanish, absent.FriendlyName, absent.RID)));
+
+            lost = NewJob(present, JobType.Update);
+            lost.Handle = (IntPtr)1;
+            lost.TargetVersion = 2;
+            lost.Refresh();
+            Assert.Equal(ProgressErrorType.RadeInternal, lost.ErrorType);
+
+            lost = NewJob(present, JobType.Download);
+            lost.Handle = (IntPtr)1;
+            lost.Refresh();
+            Assert.True(lost.Complete);
+            Assert.False(lost.HasError);
+        }
+    }
+}
