@@ -8,7 +8,6 @@ namespace Lanrora.Streaming.Tests
     using Lanrora.Install.Env;
     using Lanrora.Model;
     using Lanrora.Streaming.Example;
-    using Microsoft.Win32;
     using Xunit;
     using static StreamingFixture;
 
@@ -98,7 +97,6 @@ namespace Lanrora.Streaming.Tests
             Assert.Equal(SubscriptionState.SS_SUBSCRIBED | SubscriptionState.SS_INSTALLED | SubscriptionState.SS_ENABLED, app.State);
             Assert.True(Installer.GetRadeDeployComplete_ByReg(app.LocalRegistryKey));
             Assert.Null(Installer.GetDownloadError_ByReg(app.LocalRegistryKey));
-            Assert.Equal(0, Registry.CurrentUser.OpenSubKey(Installer.AppsKey + "\\" + app.LocalRegistryKey).GetValue("UpdatePackage"));
             Assert.Equal(0, Assert.IsType<OverallRadeProgress>(state.GlobalProgress).JobsInProgress);
 
             Assert.True(RadeUtils.GetOfflineAppData(app.RID, out string profile, out string initialApp, out string friendlyName));

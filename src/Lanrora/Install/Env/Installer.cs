@@ -5,11 +5,14 @@ namespace Lanrora.Install.Env
 
     /// <summary>
     /// Each app's install values, kept in HKEY_CURRENT_USER under a key named by the app's
-    /// LocalRegistryKey.
+    /// LocalRegistryKey. The jobs' threads reach them at once, and Mono's registry is not safe for
+    /// that, so each access holds a lock.
     /// </summary>
     public static class Installer
     {
         public const string AppsKey = @"Software\Lanrora\Apps";
+
+        private static readonly object registryLock = new object();
 
         /// <summary>
         /// Marks the app as deployed for offline use and records its RID, so that the package
@@ -48,9 +51,12 @@ namespace Lanrora.Install.Env
 
         public static string GetDownloadError_ByReg(string reg)
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+            lock (registryLock)
             {
-                return key?.GetValue("DownloadError") as string;
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+                {
+                    return key?.GetValue("DownloadError") as string;
+                }
             }
         }
 
@@ -70,31 +76,37 @@ namespace Lanrora.Install.Env
         /// </summary>
         public static string GetRadePackage(string rid)
         {
-            using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey))
+            lock (registryLock)
             {
-                if (apps == null)
+                using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey))
                 {
-                    return null;
-                }
-                foreach (string name in apps.GetSubKeyNames())
-                {
-                    using (RegistryKey key = apps.OpenSubKey(name))
+                    if (apps == null)
                     {
-                        if (String.Equals(key?.GetValue("RID") as string, rid, StringComparison.OrdinalIgnoreCase))
+                        return null;
+                    }
+                    foreach (string name in apps.GetSubKeyNames())
+                    {
+                        using (RegistryKey key = apps.OpenSubKey(name))
                         {
-                            return key.GetValue("RadePackage") as string;
+                            if (String.Equals(key?.GetValue("RID") as string, rid, StringComparison.OrdinalIgnoreCase))
+                            {
+                                return key.GetValue("RadePackage") as string;
+                            }
                         }
                     }
+                    return null;
                 }
-                return null;
             }
         }
 
         private static bool GetFlag(string reg, string name)
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+            lock (registryLock)
             {
-                return key?.GetValue(name) is int value && value != 0;
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
+                {
+                    return key?.GetValue(name) is int value && value != 0;
+                }
             }
         }
 
@@ -103,15 +115,18 @@ namespace Lanrora.Install.Env
         /// </summary>
         private static void SetValue(string reg, string name, object value)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppsKey + "\\" + reg))
+            lock (registryLock)
             {
-                if (value == null)
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppsKey + "\\" + reg))
                 {
-                    key.DeleteValue(name, false);
-                }
-                else
-                {
-                    key.SetValue(name, value);
+                    if (value == null)
+                    {
+                        key.DeleteValue(name, false);
+                    }
+                    else
+                    {
+                        key.SetValue(name, value);
+                    }
                 }
             }
         }
