@@ -426,7 +426,7 @@ uint32_t RadePNA_DeployStart(const wchar16 *radFileName, void **handle, int isRa
         return RADE_NO_BEST_FIT;
     }
 
-    snprintf(d->source, sizeof d->source, "%s", profilePath);
+    realpath(profilePath, d->source);
     *strrchr(d->source, '/') = 0;
     snprintf(d->info.package, sizeof d->info.package, "%s", strrchr(d->source, '/') + 1);
     d->info.deployed = (long long)time(NULL);
