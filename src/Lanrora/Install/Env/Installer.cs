@@ -51,13 +51,7 @@ namespace Lanrora.Install.Env
 
         public static string GetDownloadError_ByReg(string reg)
         {
-            lock (registryLock)
-            {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
-                {
-                    return key?.GetValue("DownloadError") as string;
-                }
-            }
+            return GetValue(reg, "DownloadError") as string;
         }
 
         public static void SetDownloadError_ByReg(string reg, string error)
@@ -101,11 +95,19 @@ namespace Lanrora.Install.Env
 
         private static bool GetFlag(string reg, string name)
         {
+            return GetValue(reg, name) is int value && value != 0;
+        }
+
+        /// <summary>
+        /// Null when the app's key or the value is missing.
+        /// </summary>
+        private static object GetValue(string reg, string name)
+        {
             lock (registryLock)
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppsKey + "\\" + reg))
                 {
-                    return key?.GetValue(name) is int value && value != 0;
+                    return key?.GetValue(name);
                 }
             }
         }
