@@ -157,12 +157,18 @@ namespace Lanrora.Streaming
 						var req = (HttpWebRequest)WebRequest.Create(profilePath);
                         Utils.UpdateUserAgent(req, false);
 					    var response = (HttpWebResponse)req.GetResponse();
-						if (response.StatusCode != HttpStatusCode.OK)
+						try
 						{
-							throw new Exception("GetVersion: HTTP error: " + response.StatusCode);
+							if (response.StatusCode != HttpStatusCode.OK)
+							{
+								throw new Exception("GetVersion: HTTP error: " + response.StatusCode);
+							}
+							xmlDocument.Load(response.GetResponseStream());
 						}
-						xmlDocument.Load(response.GetResponseStream());
-						response.Close();
+						finally
+						{
+							response.Close();
+						}
 					}
 					else
 					{
@@ -470,30 +476,36 @@ namespace Lanrora.Streaming
             if (RadePnaDLL.RadePNA_OfflineAppsEnum(out data, out appCount) == 0U)
 		    {
 		        var itemPointer = data;
-		        for (int i = 0; i < appCount; i++)
+		        try
 		        {
-		            var app = new RadePnaDLL.RADE_OFFLINE_APP();
-		            // The native array is walked by struct size. Each string is copied out before
-		            // RadePNA_OfflineAppsFree releases the block.
-		            Marshal.PtrToStructure(itemPointer, app);
-		            var item = new OfflineAppData
+		            for (int i = 0; i < appCount; i++)
 		            {
-		                Percentage = (int) app.dwDownloadPercent,
-		                Rid = new ustring(Marshal.PtrToStringUni(app.pszBrowserName)),
-		                LocalPackageFolder = Marshal.PtrToStringUni(app.pszPkgLocation),
-		                LicenseDaysLeft = (int) app.dwLicenseDaysLeft,
-		                LicensePeriod = (int) app.dwLicensePeriod,
-		                InitialApp = Marshal.PtrToStringUni(app.pszInitialApp),
-		                FriendlyName = Marshal.PtrToStringUni(app.pszFriendlyName)
-		            };
+		                var app = new RadePnaDLL.RADE_OFFLINE_APP();
+		                // The native array is walked by struct size. Each string is copied out before
+		                // RadePNA_OfflineAppsFree releases the block.
+		                Marshal.PtrToStructure(itemPointer, app);
+		                var item = new OfflineAppData
+		                {
+		                    Percentage = (int) app.dwDownloadPercent,
+		                    Rid = new ustring(Marshal.PtrToStringUni(app.pszBrowserName)),
+		                    LocalPackageFolder = Marshal.PtrToStringUni(app.pszPkgLocation),
+		                    LicenseDaysLeft = (int) app.dwLicenseDaysLeft,
+		                    LicensePeriod = (int) app.dwLicensePeriod,
+		                    InitialApp = Marshal.PtrToStringUni(app.pszInitialApp),
+		                    FriendlyName = Marshal.PtrToStringUni(app.pszFriendlyName)
+		                };
 
-		            // Add throws if two entries have the same RID ignoring case. GetOfflineAppData
-		            // catches that and returns null.
-		            result.Add(item.Rid, item);
+		                // Add throws if two entries have the same RID ignoring case. GetOfflineAppData
+		                // catches that and returns null.
+		                result.Add(item.Rid, item);
 
-		            itemPointer += Marshal.SizeOf(typeof (RadePnaDLL.RADE_OFFLINE_APP));
+		                itemPointer += Marshal.SizeOf(typeof (RadePnaDLL.RADE_OFFLINE_APP));
+		            }
 		        }
-                RadePnaDLL.RadePNA_OfflineAppsFree(data, appCount);
+		        finally
+		        {
+		            RadePnaDLL.RadePNA_OfflineAppsFree(data, appCount);
+		        }
 		    }
 		    return result;
 		}

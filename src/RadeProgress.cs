@@ -407,6 +407,7 @@ namespace Lanrora.Streaming
                 else
                 {
                     Tracer.Rade.Trace("UpdateJob: {0} claiming 100% but local version is {1} and target version is {2}", Rid, localVersion, TargetVersion);
+                    Percentage = _percentage;
                 }
                 return;
             }

@@ -1,6 +1,8 @@
 namespace Lanrora.Streaming.Tests
 {
     using System;
+    using System.IO;
+    using System.Text;
     using System.Threading;
     using Lanrora.Install.Env;
     using Lanrora.Model;
@@ -61,6 +63,33 @@ namespace Lanrora.Streaming.Tests
             job.Percentage = 20;
             Assert.Equal(ProgressErrorType.None, job.ErrorType);
             Assert.Null(Installer.GetDownloadError_ByReg(app.LocalRegistryKey));
+        }
+
+        [Fact]
+        public void UpdateClaimingHundredPercentBelowItsTargetVersionGoesStale()
+        {
+            HostResource app = NewApp();
+            DownloaderTests.Deploy(app);
+            string rad = Path.Combine(Root, app.FriendlyName + ".rad");
+            File.WriteAllText(rad, Provider.GetRadFile(app, false), Encoding.Unicode);
+            RadeProgress job = NewJob(app, JobType.Update);
+            job.TargetVersion = 2;
+            Assert.Equal(0u, RadePnaDLL.RadePNA_DeployStart(rad, out job.Handle, true));
+            TimeSpan delay = Config.RadeStaleDelayBeforeError;
+            try
+            {
+                Config.RadeStaleDelayBeforeError = TimeSpan.FromSeconds(1);
+                job.Refresh();
+                job.Refresh();
+                Assert.True(job.InProgress);
+                Thread.Sleep(1200);
+                job.Refresh();
+            }
+            finally
+            {
+                Config.RadeStaleDelayBeforeError = delay;
+            }
+            Assert.Equal(ProgressErrorType.RadeInternal, job.ErrorType);
         }
 
         [Fact]
