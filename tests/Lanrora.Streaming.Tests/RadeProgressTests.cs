@@ -18,6 +18,20 @@ namespace Lanrora.Streaming.Tests
             return new RadeProgress(app, RadeDeployDownloader.Instance) { Job = type };
         }
 
+        private static void WithOneSecondStaleDelay(Action steps)
+        {
+            TimeSpan delay = Config.RadeStaleDelayBeforeError;
+            try
+            {
+                Config.RadeStaleDelayBeforeError = TimeSpan.FromSeconds(1);
+                steps();
+            }
+            finally
+            {
+                Config.RadeStaleDelayBeforeError = delay;
+            }
+        }
+
         [Fact]
         public void HundredPercentCompletesTheJobAndClearsTheChange()
         {
@@ -41,20 +55,14 @@ namespace Lanrora.Streaming.Tests
         {
             HostResource app = NewApp();
             RadeProgress job = NewJob(app, JobType.Download);
-            TimeSpan delay = Config.RadeStaleDelayBeforeError;
-            try
+            WithOneSecondStaleDelay(() =>
             {
-                Config.RadeStaleDelayBeforeError = TimeSpan.FromSeconds(1);
                 job.Percentage = 10;
                 job.Percentage = 10;
                 Assert.False(job.HasError);
                 Thread.Sleep(1200);
                 job.Percentage = 10;
-            }
-            finally
-            {
-                Config.RadeStaleDelayBeforeError = delay;
-            }
+            });
             Assert.Equal(ProgressErrorType.RadeInternal, job.ErrorType);
             Assert.False(job.InProgress);
             Assert.Equal("RadeInternal", Installer.GetDownloadError_ByReg(app.LocalRegistryKey));
@@ -75,20 +83,14 @@ namespace Lanrora.Streaming.Tests
             RadeProgress job = NewJob(app, JobType.Update);
             job.TargetVersion = 2;
             Assert.Equal(0u, RadePnaDLL.RadePNA_DeployStart(rad, out job.Handle, true));
-            TimeSpan delay = Config.RadeStaleDelayBeforeError;
-            try
+            WithOneSecondStaleDelay(() =>
             {
-                Config.RadeStaleDelayBeforeError = TimeSpan.FromSeconds(1);
                 job.Refresh();
                 job.Refresh();
                 Assert.True(job.InProgress);
                 Thread.Sleep(1200);
                 job.Refresh();
-            }
-            finally
-            {
-                Config.RadeStaleDelayBeforeError = delay;
-            }
+            });
             Assert.Equal(ProgressErrorType.RadeInternal, job.ErrorType);
         }
 
