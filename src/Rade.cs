@@ -71,13 +71,13 @@ namespace Lanrora.Streaming
 
             using (Tracer.Rade.Block("GetLocalVersion {0}", resource))
 		    {
-				string text = resource.RID;
-				if (!offlineInfo.ContainsKey(new ustring(text)))
+				string rid = resource.RID;
+				if (!offlineInfo.ContainsKey(new ustring(rid)))
 				{
 					Tracer.Rade.Trace("could not read version. Treat as not present (v=0)");
 					return 0;
 				}
-				var v = GetVersion(GetProfilePath(offlineInfo[new ustring(text)].LocalPackageFolder), fromCache);
+				var v = GetVersion(GetProfilePath(offlineInfo[new ustring(rid)].LocalPackageFolder), fromCache);
                 Tracer.Rade.Trace("return {0}", v);
 			    return v;
             }
@@ -88,10 +88,10 @@ namespace Lanrora.Streaming
 			// The profile is expected to be named after its folder, e.g.
 			// C:\pkgs\App1\App1.profile. Otherwise the first *.profile found in the folder is
 			// used, and which one is found first is not defined.
-			string text = Path.Combine(packageFolder, Path.GetFileName(packageFolder) + ".profile");
-			if (File.Exists(text))
+			string profilePath = Path.Combine(packageFolder, Path.GetFileName(packageFolder) + ".profile");
+			if (File.Exists(profilePath))
 			{
-				return text;
+				return profilePath;
 			}
 			string result = null;
 			try
@@ -99,10 +99,10 @@ namespace Lanrora.Streaming
 				string[] files = Directory.GetFiles(packageFolder);
 				for (int i = 0; i < files.Length; i++)
 				{
-					string text2 = files[i];
-					if (text2.EndsWith(".profile"))
+					string file = files[i];
+					if (file.EndsWith(".profile"))
 					{
-						result = text2;
+						result = file;
 						break;
 					}
 				}
@@ -128,16 +128,16 @@ namespace Lanrora.Streaming
 				{
 					return 0;
 				}
-				int num;
+				int version;
 				// When fromCache is false the profile is always re-read, and the fresh result
 				// overwrites the cache entry. Failures (-1) are cached too, so a cached read keeps
 				// returning -1 until ClearVersionCache is called.
-				if (!fromCache || !versionCache.TryGetValue(profilePath, out num))
+				if (!fromCache || !versionCache.TryGetValue(profilePath, out version))
 				{
-					num = GetVersionUncached(profilePath);
-					versionCache[profilePath] = num;
+					version = GetVersionUncached(profilePath);
+					versionCache[profilePath] = version;
 				}
-				return num;
+				return version;
 			}
 		}
 
@@ -200,9 +200,9 @@ namespace Lanrora.Streaming
 					}
 				}
 			}
-			catch (Exception e2)
+			catch (Exception e)
 			{
-				Tracer.Rade.Error(e2, "GetVersion failed: Path: {0}", profilePath);
+				Tracer.Rade.Error(e, "GetVersion failed: Path: {0}", profilePath);
 			}
 			return -1;
 		}
@@ -213,42 +213,42 @@ namespace Lanrora.Streaming
 			{
 				// If a Target has no OSes child, the null result throws, and the outer catch turns
 				// that into -1.
-				XmlElement childByName = GetChildByName(targetEl, new string[]
+				XmlElement osesEl = GetChildByName(targetEl, new string[]
 				{
 					"OSes"
 				});
-				bool flag = false;
-				foreach (object obj in childByName.GetElementsByTagName("OS"))
+				bool osMatches = false;
+				foreach (object obj in osesEl.GetElementsByTagName("OS"))
 				{
 					XmlNode os = (XmlNode)obj;
-					string valueFromElement = GetValueFromElement((XmlElement)os, new string[]
+					string osEnum = GetValueFromElement((XmlElement)os, new string[]
 					{
 						"Enum"
 					});
-					string text = GetValueFromElement((XmlElement)os, new string[]
+					string servicePacks = GetValueFromElement((XmlElement)os, new string[]
 					{
 						"ServicePacks"
 					});
 					try
 					{
-						int num = int.Parse(valueFromElement);
-						text = text.Trim();
+						int osCode = int.Parse(osEnum);
+						servicePacks = servicePacks.Trim();
 						// A ServicePacks value may be written with or without a 0x prefix. It is
 						// always read as hexadecimal.
-						if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+						if (servicePacks.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
 						{
-							text = text.Substring(2);
+							servicePacks = servicePacks.Substring(2);
 						}
-						uint num2 = uint.Parse(text, System.Globalization.NumberStyles.HexNumber);
-						if (num == (int)LocalOSID)
+						uint servicePackMask = uint.Parse(servicePacks, System.Globalization.NumberStyles.HexNumber);
+						if (osCode == (int)LocalOSID)
 						{
 							// Every bit of the local mask must be set in the profile mask. For
 							// example, profile 0x6 accepts SP2 (0x2) and SP3 (0x4) but rejects SP1
 							// (0x1).
-							if ((num2 & LocalOSServicePack_Encoded) == LocalOSServicePack_Encoded)
+							if ((servicePackMask & LocalOSServicePack_Encoded) == LocalOSServicePack_Encoded)
 							{
-								Tracer.Rade.Trace(TraceKind.Debug, "Found matching OS entry {0} sp {1}", valueFromElement, text);
-								flag = true;
+								Tracer.Rade.Trace(TraceKind.Debug, "Found matching OS entry {0} sp {1}", osEnum, servicePacks);
+								osMatches = true;
 							}
 							// The first OS entry whose Enum equals the local OS decides the
 							// result. A failed service pack test here ends the search, and later
@@ -258,80 +258,80 @@ namespace Lanrora.Streaming
 					}
 					catch (Exception)
 					{
-						Tracer.Rade.Trace("failed to parse OSEnum value: {0} skip", valueFromElement);
+						Tracer.Rade.Trace("failed to parse OSEnum value: {0} skip", osEnum);
 					}
 				}
-				if (!flag)
+				if (!osMatches)
 				{
 					return -1;
 				}
-				string valueFromElement2 = GetValueFromElement(targetEl, new string[]
+				string languages = GetValueFromElement(targetEl, new string[]
 				{
 					"Languages"
 				});
-				if (valueFromElement2 == null || valueFromElement2 == "")
+				if (languages == null || languages == "")
 				{
 					Tracer.Rade.Trace(TraceKind.Debug, "single entry for all languages");
 				}
 				else
 				{
-					string[] array = valueFromElement2.Split(new char[]
+					string[] array = languages.Split(new char[]
 					{
 						','
 					});
-					bool flag2 = false;
+					bool languageMatches = false;
 					foreach (string value in array)
 					{
 						try
 						{
-							uint num3 = uint.Parse(value, System.Globalization.NumberStyles.HexNumber);
+							uint langId = uint.Parse(value, System.Globalization.NumberStyles.HexNumber);
 						    // A language entry with a zero sublanguage part is compared on the
 						    // primary language only. For example, 0x009 matches both 0x409 and
 						    // 0x809, while 0x409 needs an exact match.
-						    if (SUBLANGID(num3) == 0U)
+						    if (SUBLANGID(langId) == 0U)
 						    {
-						        if (PRIMARYLANGID(num3) != PRIMARYLANGID(UserLocalLanguageID))
+						        if (PRIMARYLANGID(langId) != PRIMARYLANGID(UserLocalLanguageID))
 						        {
 						            continue;
 						        }
-						        flag2 = true;
-						        Tracer.Rade.Trace(TraceKind.Debug, "Found matching lang entry {0}", num3);
+						        languageMatches = true;
+						        Tracer.Rade.Trace(TraceKind.Debug, "Found matching lang entry {0}", langId);
 						        break;
 						    }
-						    if (num3 == UserLocalLanguageID)
+						    if (langId == UserLocalLanguageID)
 						    {
-						        Tracer.Rade.Trace(TraceKind.Debug, "Found matching lang entry {0}", num3);
-						        flag2 = true;
+						        Tracer.Rade.Trace(TraceKind.Debug, "Found matching lang entry {0}", langId);
+						        languageMatches = true;
 						        break;
 						    }
 						}
-						catch (Exception e2)
+						catch (Exception e)
 						{
-							Tracer.Rade.Error(e2, "Error matching lang {0}", value);
+							Tracer.Rade.Error(e, "Error matching lang {0}", value);
 						}
 					}
-					if (!flag2)
+					if (!languageMatches)
 					{
 						return -1;
 					}
 				}
-				string valueFromElement3 = GetValueFromElement(targetEl, new string[]
+				string ver = GetValueFromElement(targetEl, new string[]
 				{
 					"Ver"
 				});
-				if (valueFromElement3 != null)
+				if (ver != null)
 				{
 					// A non-numeric Ver throws, and the outer catch then reports this target as
 					// not matching.
-					int num4 = int.Parse(valueFromElement3);
-					Tracer.Rade.Trace(TraceKind.Debug, "Version is {0}", num4);
-					return num4;
+					int version = int.Parse(ver);
+					Tracer.Rade.Trace(TraceKind.Debug, "Version is {0}", version);
+					return version;
 				}
 				return -1;
 			}
-			catch (Exception e3)
+			catch (Exception e)
 			{
-				Tracer.Rade.Error(e3, "Error parsing rade target");
+				Tracer.Rade.Error(e, "Error parsing rade target");
 				return -1;
 			}
 		}
@@ -354,8 +354,8 @@ namespace Lanrora.Streaming
 		{
 		    bool isWorkstation;
 		    OsUtils.GetExtendedOSInfo(out isWorkstation, out servicePack);
-			bool flag = OsUtils.Is64BitMachine();
-			Tracer.Rade.Trace("LocalOS (Raw) OS = {0}:{1} isWS={2} sp={3} 64bit={4}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, isWorkstation, servicePack, flag);
+			bool is64Bit = OsUtils.Is64BitMachine();
+			Tracer.Rade.Trace("LocalOS (Raw) OS = {0}:{1} isWS={2} sp={3} 64bit={4}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, isWorkstation, servicePack, is64Bit);
 			RadeOSCode osCode;
 			if (Environment.OSVersion.Version.Major == 5)
 			{
@@ -365,11 +365,11 @@ namespace Lanrora.Streaming
 				}
 				else if (Environment.OSVersion.Version.Minor == 2)
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_2003 : RadeOSCode.TGTOS_WINDOWS_2003_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_2003 : RadeOSCode.TGTOS_WINDOWS_2003_64);
 				}
 				else
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_XP_PRO : RadeOSCode.TGTOS_WINDOWS_XP_PRO_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_XP_PRO : RadeOSCode.TGTOS_WINDOWS_XP_PRO_64);
 				}
 			}
 			else if (Environment.OSVersion.Version.Major == 6)
@@ -378,9 +378,9 @@ namespace Lanrora.Streaming
 				{
 					if (isWorkstation)
 					{
-						osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_WIN7 : RadeOSCode.TGTOS_WINDOWS_WIN7_64);
+						osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_WIN7 : RadeOSCode.TGTOS_WINDOWS_WIN7_64);
 					}
-					else if (flag)
+					else if (is64Bit)
 					{
 						osCode = RadeOSCode.TGTOS_WINDOWS_2008_64_R2;
 					}
@@ -394,22 +394,22 @@ namespace Lanrora.Streaming
 				}
 				else if (isWorkstation)
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_VISTA : RadeOSCode.TGTOS_WINDOWS_VISTA_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_VISTA : RadeOSCode.TGTOS_WINDOWS_VISTA_64);
 				}
 				else
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_2008 : RadeOSCode.TGTOS_WINDOWS_2008_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_2008 : RadeOSCode.TGTOS_WINDOWS_2008_64);
 				}
 			}
 			else if (Environment.OSVersion.Version.Major > 6)
 			{
 				if (isWorkstation)
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_VISTA : RadeOSCode.TGTOS_WINDOWS_VISTA_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_VISTA : RadeOSCode.TGTOS_WINDOWS_VISTA_64);
 				}
 				else
 				{
-					osCode = ((!flag) ? RadeOSCode.TGTOS_WINDOWS_2008 : RadeOSCode.TGTOS_WINDOWS_2008_64);
+					osCode = ((!is64Bit) ? RadeOSCode.TGTOS_WINDOWS_2008 : RadeOSCode.TGTOS_WINDOWS_2008_64);
 				}
 			}
 			else
@@ -424,25 +424,25 @@ namespace Lanrora.Streaming
 
 		private static XmlElement GetChildByName(XmlElement e, params string[] names)
 		{
-			int num = 0;
-			while (num < names.Length)
+			int i = 0;
+			while (i < names.Length)
 			{
-				bool flag = false;
+				bool found = false;
 				for (XmlNode xmlNode = e.FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
 				{
 					XmlElement xmlElement = xmlNode as XmlElement;
-					if (xmlElement != null && xmlElement.Name == names[num])
+					if (xmlElement != null && xmlElement.Name == names[i])
 					{
 						e = xmlElement;
-						flag = true;
+						found = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!found)
 				{
 					return null;
 				}
-				num++;
+				i++;
 			}
 			return e;
 		}
@@ -515,17 +515,17 @@ namespace Lanrora.Streaming
             return Installer.GetRadePackage(RID);
 		}
 
-        public static bool GetOfflineAppData(string RID, out string profleLocation, out string initialApp, out string friendlyName)
+        public static bool GetOfflineAppData(string RID, out string profileLocation, out string initialApp, out string friendlyName)
         {
             OfflineAppData entry;
             if (GetOfflineStatus().TryGetValue(new ustring(RID), out entry))
             {
-                profleLocation = GetProfilePath(entry.LocalPackageFolder);
+                profileLocation = GetProfilePath(entry.LocalPackageFolder);
                 initialApp = entry.InitialApp;
                 friendlyName = entry.FriendlyName;
                 return true;
             }
-            profleLocation = null;
+            profileLocation = null;
             initialApp = null;
             friendlyName = null;
             return false;
