@@ -12,6 +12,7 @@ using Lanrora.Model;
 using Lanrora.Streaming;
 using Microsoft.Win32;
 
+
 namespace Lanrora.Streaming
 {
 	/// <summary>
@@ -40,7 +41,7 @@ namespace Lanrora.Streaming
 
 		private static readonly uint LocalOSServicePack_Encoded;
 
-		private static readonly RadeUtils.RadeOSCode LocalOSID;
+		private static readonly RadeOSCode LocalOSID;
 
         private static readonly IDictionary<string, int> versionCache = new Dictionary<string, int>();
 
@@ -96,10 +97,8 @@ namespace Lanrora.Streaming
 			string result = null;
 			try
 			{
-				string[] files = Directory.GetFiles(packageFolder);
-				for (int i = 0; i < files.Length; i++)
+				foreach (string file in Directory.GetFiles(packageFolder))
 				{
-					string file = files[i];
 					if (file.EndsWith(".profile"))
 					{
 						result = file;
@@ -188,13 +187,12 @@ namespace Lanrora.Streaming
 				}
 				// Targets are tried in document order, and the first match wins. A profile should
 				// therefore list its more specific targets before broader ones.
-				foreach (object obj in xmlDocument.GetElementsByTagName("Target"))
+				foreach (XmlElement targetEl in xmlDocument.GetElementsByTagName("Target"))
 				{
-					XmlNode targetEl = (XmlNode)obj;
 					int versionIfTargetMatches;
 					// -1 signals no match, so a profile whose Ver is -1 cannot be told apart from
 					// a non-matching target.
-					if ((versionIfTargetMatches = GetVersionIfTargetMatches((XmlElement)targetEl)) != -1)
+					if ((versionIfTargetMatches = GetVersionIfTargetMatches(targetEl)) != -1)
 					{
 						return versionIfTargetMatches;
 					}
@@ -213,22 +211,12 @@ namespace Lanrora.Streaming
 			{
 				// If a Target has no OSes child, the null result throws, and the outer catch turns
 				// that into -1.
-				XmlElement osesEl = GetChildByName(targetEl, new string[]
-				{
-					"OSes"
-				});
+				XmlElement osesEl = GetChildByName(targetEl, "OSes");
 				bool osMatches = false;
-				foreach (object obj in osesEl.GetElementsByTagName("OS"))
+				foreach (XmlElement os in osesEl.GetElementsByTagName("OS"))
 				{
-					XmlNode os = (XmlNode)obj;
-					string osEnum = GetValueFromElement((XmlElement)os, new string[]
-					{
-						"Enum"
-					});
-					string servicePacks = GetValueFromElement((XmlElement)os, new string[]
-					{
-						"ServicePacks"
-					});
+					string osEnum = GetValueFromElement(os, "Enum");
+					string servicePacks = GetValueFromElement(os, "ServicePacks");
 					try
 					{
 						int osCode = int.Parse(osEnum);
@@ -265,22 +253,15 @@ namespace Lanrora.Streaming
 				{
 					return -1;
 				}
-				string languages = GetValueFromElement(targetEl, new string[]
-				{
-					"Languages"
-				});
+				string languages = GetValueFromElement(targetEl, "Languages");
 				if (languages == null || languages == "")
 				{
 					Tracer.Rade.Trace(TraceKind.Debug, "single entry for all languages");
 				}
 				else
 				{
-					string[] array = languages.Split(new char[]
-					{
-						','
-					});
 					bool languageMatches = false;
-					foreach (string value in array)
+					foreach (string value in languages.Split(','))
 					{
 						try
 						{
@@ -315,10 +296,7 @@ namespace Lanrora.Streaming
 						return -1;
 					}
 				}
-				string ver = GetValueFromElement(targetEl, new string[]
-				{
-					"Ver"
-				});
+				string ver = GetValueFromElement(targetEl, "Ver");
 				if (ver != null)
 				{
 					// A non-numeric Ver throws, and the outer catch then reports this target as
@@ -414,7 +392,7 @@ namespace Lanrora.Streaming
 			}
 			else
 			{
-				Log.Write(System.Diagnostics.EventLogEntryType.Warning, CommonResource.LogMsgFailedToDetermineOS, new object[0]);
+				Log.Write(System.Diagnostics.EventLogEntryType.Warning, CommonResource.LogMsgFailedToDetermineOS);
 				Tracer.Rade.Error("Failed to determine OS");
 				osCode = RadeOSCode.TGTOS_UNKNOWN;
 			}
