@@ -1,17 +1,12 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Xml;
-using Lanrora;
 using Lanrora.Install.Env;
 using Lanrora.Logger;
 using Lanrora.Model;
-using Lanrora.Streaming;
-using Microsoft.Win32;
-
 
 namespace Lanrora.Streaming
 {

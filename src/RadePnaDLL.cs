@@ -1,10 +1,8 @@
 namespace Lanrora.Streaming
 {
     using System;
-    using System.Diagnostics;
     using System.Runtime.InteropServices;
     using Lanrora.Logger;
-    using Lanrora;
 
     /// <summary>
     /// Rade native DLL functions
