@@ -117,7 +117,7 @@ namespace Lanrora.Streaming
         {
             // The property is read only for its side effect of starting the worker thread when
             // installed.
-            bool isInstalled = RadeIsInstalled; // check that RADE is installed
+            _ = RadeIsInstalled; // check that RADE is installed
         }
 
         public PackageStatus GetPackageStatusForLaunch(IResource resource)
@@ -206,7 +206,7 @@ namespace Lanrora.Streaming
 
         void IPackageDownloader.Refresh(RefreshMode mode, bool foreground, IList<IProvider> providersToRefresh)
         {
-            using (LogTrace.Rade.Block("Refresh mode={0} fg={1}", mode, (bool)foreground))
+            using (LogTrace.Rade.Block("Refresh mode={0} fg={1}", mode, foreground))
             {
                 if (!RadeIsInstalled)
                 {
@@ -598,7 +598,7 @@ namespace Lanrora.Streaming
                     foreach (var resource in e.OldItems)
                     {
                         // Jobs are matched to removed resources by reference.
-                        RadeProgress job = (from p in _subscribedOfflineRadeApps where ((object)p.Resource == resource) select p).FirstOrDefault();
+                        RadeProgress job = (from p in _subscribedOfflineRadeApps where p.Resource == resource select p).FirstOrDefault();
                         if (job != null)
                         {
                             _subscribedOfflineRadeApps.Remove(job);
@@ -961,7 +961,7 @@ namespace Lanrora.Streaming
                 try
                 {
 
-                    nint h = default;
+                    IntPtr h = IntPtr.Zero;
                     // There are up to four immediate attempts with no delay between them. The loop
                     // stops early on success or on a permanent code, and rc keeps the last result.
                     for (int i = 0; i < 4; i++) // retry loop since failures appear to be intermittent
