@@ -363,8 +363,8 @@ namespace Lanrora.Streaming
                 // the job is an Upgrade. Otherwise it is an Initial deploy. An existing job is
                 // restarted only when its type differs, so repeated state changes don't queue
                 // duplicate deploys.
-                var pkg = Installer.GetRadeDeployComplete_ByReg(r.LocalRegistryKey);
-                if (pkg)
+                var deployComplete = Installer.GetRadeDeployComplete_ByReg(r.LocalRegistryKey);
+                if (deployComplete)
                 {
                     if (job == null)
                     {
